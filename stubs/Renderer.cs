@@ -34,8 +34,9 @@ namespace ShamrockSaver
                 int r = (int)Math.Floor((1f - p.P.Y * f) * 0.5f * ROWS);
                 if (c < 0 || c >= COLS || r < 0 || r >= ROWS || depth[r * COLS + c] > p.P.Z) continue;
                 depth[r * COLS + c] = p.P.Z;
-                int code = (int)Math.Floor(p.Tint / 2f);
-                pic[r * COLS + c] = code > 0 && p.Tint > code * 2 ? MARKS[code] : (char)('0' + kind[i]);
+                // the tint's whole code, as TintScale reads it, and whether any strength is left
+                float code = Choreo.TintScale(p.Tint, 0f);
+                pic[r * COLS + c] = code > 0 && p.Tint > code ? MARKS[(int)code / 2] : (char)('0' + kind[i]);
             }
             StringBuilder sb = new StringBuilder();
             for (int r = 0; r < ROWS; r++) sb.Append(pic, r * COLS, COLS).Append('\n');
