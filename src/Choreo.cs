@@ -454,8 +454,8 @@ namespace ShamrockSaver
             // The incoming quilt's clock starts at zero when the blend begins.
             float lt2 = s2 == 2 ? Math.Max(0f, lt - (sceneLen - TRANS)) : 0f;
             int Na = Scene(s1, false, t, lt1);
-            // The swoop fades out as the quilt blends into the next scene.
-            swoop = s1 == 2 ? SwoopAmount(lt1) * (1f - blend) : 0f;
+            // The swoop fades in as the quilt blends in, and out as it blends into the next scene.
+            swoop = s1 == 2 ? SwoopAmount(lt1) * (1f - blend) : s2 == 2 ? SwoopAmount(lt2) * blend : 0f;
             // With no blend only buffer a is filled, and Finish works on it directly.
             if (blend <= 0f) { Finish(Na, t); outp = a; return Na; }
             int Nb = Scene(s2, true, t, lt2);

@@ -108,6 +108,11 @@ namespace ShamrockSaver
             // on the ribbon: a wide free loop, then the narrower clover outline
             Frame(c, 62, out n, out swoop);
             Assert.Equal(1f, swoop);
+            // the swoop runs on across the start of the scene, as the quilt's clock does
+            float blendEnd;
+            Frame(c, 59.99, out n, out blendEnd);
+            Frame(c, 60, out n, out swoop);
+            Assert.InRange(swoop - blendEnd, 0f, 0.01f);
             Func<double, float> reach = t => Frame(c, t, out n).Take(n).Where((s, i) => i % 3 == 2).Max(s => Math.Abs(s.P.X));
             Assert.True(reach(62) > 1.3f);
             Assert.True(reach(67.5) < 1.1f);
