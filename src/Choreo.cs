@@ -362,25 +362,24 @@ namespace ShamrockSaver
                 V3 gp = new V3((col - (ncol - 1) * 0.5f) * edge, (row - (nrow - 1) * 0.5f) * edge, 0f);
                 // The distance ratio delays lift-off for cells farther from the centre.
                 float xi = gp.Len / diag;                             // 0 at the centre, 1 at a corner
-                float ftot;
-                int memA = CloverCell(gp, 1.02f, out ftot);
-                bool memB = memA == 1, tip = memB && ftot < 0.13f;    // near the outline's edge
+                float inset;
+                bool inClover = CloverCell(gp, 1.02f, out inset) == 1, tip = inClover && inset < 0.13f;    // near the outline's edge
 
                 float beat = Beat(t - gp.Len * 0.6f);
                 float fa = (gp.X + asp) / (2f * asp);
                 float dn = Sin(fa * 6.0 - t * 1.3 + gp.Y * 1.7), gl = Cos(fa * 6.0 - t * 1.3 + gp.Y * 1.7);
-                float fl = memB ? 0f : (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 2.0 + Hash(i, 12) * 40.0), 6.0);
-                Pose A = default;
-                A.P = gp + new V3(0, 0.02f * dn, (memB ? 0.12f : 0f) + 0.09f * dn + 0.05f * beat);
-                A.R = Q.Axis(new V3(0, 1, 0), -0.3f * gl) * Q.Axis(new V3(1, 0, 0), 0.1f * Sin(t * 0.5 + i));
-                A.S = 0.105f / dens * (memB ? (1.08f + 0.08f * beat) : (0.92f + 0.12f * fl));
-                A.Glow = memB ? (0.45f + 0.50f * beat) : (0.15f + 0.9f * fl); A.A = 0;
+                float fl = inClover ? 0f : (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 2.0 + Hash(i, 12) * 40.0), 6.0);
+                Pose grid = default;
+                grid.P = gp + new V3(0, 0.02f * dn, (inClover ? 0.12f : 0f) + 0.09f * dn + 0.05f * beat);
+                grid.R = Q.Axis(new V3(0, 1, 0), -0.3f * gl) * Q.Axis(new V3(1, 0, 0), 0.1f * Sin(t * 0.5 + i));
+                grid.S = 0.105f / dens * (inClover ? (1.08f + 0.08f * beat) : (0.92f + 0.12f * fl));
+                grid.Glow = inClover ? (0.45f + 0.50f * beat) : (0.15f + 0.9f * fl); grid.A = 0;
                 // Codes 6, 2 and 4 mark edge, inside and outside cells; 0.85 is the strength
                 // fraction TintScale scales.
-                A.Tint = (tip ? 6f : memB ? 2f : 4f) + 0.85f;               // edge, inside or outside the clover
+                grid.Tint = (tip ? 6f : inClover ? 2f : 4f) + 0.85f;               // edge, inside or outside the clover
 
                 // gather: three shapes per place along the ribbon; two of them circle it
-                int layer = (int)(i % 3);
+                int layer = i % 3;
                 float cSpot = (float)(i / 3) / slots;                              // where this place sits along the ribbon
                 float ap = (float)(cSpot * 2 * Math.PI + t * 0.16);
                 V3 spot = Loop(ap, mor, t);
@@ -410,13 +409,13 @@ namespace ShamrockSaver
                 else if (ltCyc < 13.5f) ctlTarget = Smooth((ltCyc - 2.5f - 1.4f * xi) / 1.6f);
                 else ctlTarget = 1 - Smooth((ltCyc - 13.5f - 1.3f * Hash(i, 13)) / 1.7f);
                 // The sine adds a hop toward the viewer while a shape travels, zero at both ends.
-                dst[i].P = V3.Lerp(A.P, gth.P, ctlTarget) + new V3(0, 0, 0.6f * (float)Math.Sin(Math.PI * ctlTarget));
-                dst[i].R = Q.Slerp(A.R, gth.R, ctlTarget);
-                dst[i].S = A.S + (gth.S - A.S) * ctlTarget;
-                dst[i].Glow = A.Glow + (gth.Glow - A.Glow) * ctlTarget;
+                dst[i].P = V3.Lerp(grid.P, gth.P, ctlTarget) + new V3(0, 0, 0.6f * (float)Math.Sin(Math.PI * ctlTarget));
+                dst[i].R = Q.Slerp(grid.R, gth.R, ctlTarget);
+                dst[i].S = grid.S + (gth.S - grid.S) * ctlTarget;
+                dst[i].Glow = grid.Glow + (gth.Glow - grid.Glow) * ctlTarget;
                 dst[i].Calm = 0.45f;
                 // Tint fades as the shape leaves the grid and is absent on the ribbon.
-                dst[i].Tint = TintScale(A.Tint, 1 - ctlTarget);
+                dst[i].Tint = TintScale(grid.Tint, 1 - ctlTarget);
             }
             return N;
         }
