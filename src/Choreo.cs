@@ -101,14 +101,14 @@ namespace ShamrockSaver
         {
             int sc; float lt, bl;
             Timeline(t, out sc, out lt, out bl);
-            float[][] days = {
+            float[][] palettes = {
                 new[]{0.10f,1.00f,0.25f,1f,0.72f,0.18f,0.010f,0.070f,0.030f},
                 new[]{1.00f,0.78f,0.28f,0.40f,1.0f,0.18f,0.010f,0.060f,0.050f},
                 new[]{0.05f,0.90f,0.40f,1.00f,0.55f,0.10f,0.020f,0.080f,0.020f}
             };
             // Each palette lerps toward the next scene's nine values with the same blend that
             // moves the shapes, so colour and motion change together.
-            float[] p1 = days[sc], p2 = days[(sc + 1) % 3];
+            float[] p1 = palettes[sc], p2 = palettes[(sc + 1) % 3];
             float[] pal = new float[9];
             for (int i = 0; i < 9; i++) pal[i] = p1[i] + (p2[i] - p1[i]) * bl;
             return pal;
@@ -139,13 +139,13 @@ namespace ShamrockSaver
         {
             // The curve is static and shared by every instance, so it is built once.
             if (clover != null) return;
-            const int W = 720;
-            float[] p = new float[2 * W];
-            for (int k = 0; k < W; k++)
+            const int SAMPLES = 720;
+            float[] p = new float[2 * SAMPLES];
+            for (int k = 0; k < SAMPLES; k++)
             {
                 // Starting at 90° puts the first sample, and so parameter 0 of the curve, at the
                 // top.
-                double ang = Math.PI / 2 + k * 2 * Math.PI / W;
+                double ang = Math.PI / 2 + k * 2 * Math.PI / SAMPLES;
                 double r = LeafR(ang);
                 p[2 * k] = (float)(r * Math.Cos(ang)); p[2 * k + 1] = (float)(r * Math.Sin(ang));
             }
@@ -388,11 +388,11 @@ namespace ShamrockSaver
                 V3 uu = V3.Cross(tan, new V3(0, 0, 1)).Norm, vv = V3.Cross(tan, uu);
                 if (layer < 2)
                 {
-                    const float CHORD = 0.18f;
+                    const float CIRCLE_R = 0.18f;
                     float cang = ap * 6 + t * 0.8f + layer * 3.14159f;
                     // The two circling shapes sit opposite each other; the circle tightens as the
                     // ribbon becomes the clover.
-                    spot = spot + (uu * Cos(cang) + vv * Sin(cang)) * (CHORD - 0.15f * mor);
+                    spot = spot + (uu * Cos(cang) + vv * Sin(cang)) * (CIRCLE_R - 0.15f * mor);
                 }
                 Pose gth = default;
                 gth.P = new V3(spot.X * 1.05f, spot.Y, spot.Z - 0.15f);
@@ -497,9 +497,9 @@ namespace ShamrockSaver
             // afresh whether to turn.
             int cyc = (int)Math.Floor(L); float u = L - cyc;
             int seed = cyc * 7919 + i * 31;
-            float dur = (2.8f + 1.4f * Hash(seed, 28)) / period, spin2 = Hash(seed, 29);
+            float dur = (2.8f + 1.4f * Hash(seed, 28)) / period, chance = Hash(seed, 29);
             // About 35 % of cycles carry a full turn, lasting 2.8–4.2 s and eased at both ends.
-            if (spin2 < 0.35f && u < dur)
+            if (chance < 0.35f && u < dur)
             {
                 float e = 0.5f - 0.5f * Cos(Math.PI * u / dur);
                 spin = spin * Q.Axis(new V3(0,1,0), e * 2 * (float)Math.PI * (Hash(seed,34) < 0.5f ? -1 : 1));
